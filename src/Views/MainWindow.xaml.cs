@@ -15,6 +15,7 @@ using Newtonsoft.Json;
 using System;
 using System.Threading.Tasks;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using Windows.Foundation;
 using Windows.UI.Notifications;
 using Windows.Win32.Foundation;

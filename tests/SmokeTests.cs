@@ -1,0 +1,7 @@
+namespace cti_win.Tests;
+
+public class SmokeTests
+{
+    [Fact]
+    public void Builds() { }
+}
