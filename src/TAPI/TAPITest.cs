@@ -357,7 +357,7 @@ namespace cti_win.Sources.TAPI
             return "???";
         }
 
-        public async Task<bool> MakeCallAsync(string ext, string number, int addressType, int mediaType, bool useQOS, int qosMediaType, int qosServiceLevel)
+        public async Task<bool> MakeCallAsync(string ext, string number, int addressType = 1, int mediaType = 8, bool useQOS = false, int qosMediaType = 0, int qosServiceLevel = 0)
         {
             // Runs on the thread pool, so the lock wait and the blocking TAPI calls stay off the
             // caller's thread.
@@ -375,8 +375,8 @@ namespace cti_win.Sources.TAPI
                         ITAddress itAddress = GetExtITAddress(ext);
                         if (itAddress != null && !String.IsNullOrEmpty(number))
                         {
-                            // addressType is LINEADDRESSTYPE (by default: LINEADDRESSTYPE_PHONENUMBER)
-                            // mediaType is TAPIMEDIATYPE (by default: TAPIMEDIATYPE_AUDIO) 
+                            // addressType is LINEADDRESSTYPE (by default: LINEADDRESSTYPE_PHONENUMBER = 1)
+                            // mediaType is TAPIMEDIATYPE (by default: TAPIMEDIATYPE_AUDIO = 8)
                             var basicCallControl = itAddress.CreateCall(number, addressType, mediaType);
                             if (basicCallControl != null)
                             {
@@ -540,6 +540,7 @@ namespace cti_win.Sources.TAPI
                                         }
                                     }
                                 }
+                                return true;
                             }
                         }
                     }
@@ -599,6 +600,7 @@ namespace cti_win.Sources.TAPI
                                         itCallInfo.ReleaseUserUserInfo();
                                     }
                                 }
+                                return true;
                             }
                         }
                     }

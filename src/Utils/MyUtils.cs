@@ -122,7 +122,8 @@ namespace cti_win.Sources.Utils
                 String local = Path.Combine(myDocuments + "/CTI/", "cti_link.lnk");
                 Logger.Instance.Info(nameof(MyUtils), $"CheckAndCreateShortcutForLink: shortcutPath: [{local}] - forceCreate: [{forceCreate}]");
                 // Combining "Documents/CTI/" with the file name gives Documents/CTI/cti_link.lnk.
-                // The folder must already exist for Save to succeed.
+                // The folder is created first, as Save needs it.
+                Directory.CreateDirectory(myDocuments + "/CTI/");
                 if (!File.Exists(local) && forceCreate)
                 {
                     Logger.Instance.Info(nameof(MyUtils), $"CheckAndCreateShortcutForLink: shortcut doesn't exists, creating it...");

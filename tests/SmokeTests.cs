@@ -1,7 +1,0 @@
-namespace cti_win.Tests;
-
-public class SmokeTests
-{
-    [Fact]
-    public void Builds() { }
-}
