@@ -63,6 +63,7 @@ public sealed partial class MainWindow : Window
         InitializeComponent();
 
         Closed += MainWindow_Closed;
+        Frame.Navigating += Frame_Navigating;
         Frame.Navigated += Frame_Navigated;
         Frame.Navigate(typeof(MySplashScreen));
     }
@@ -309,8 +310,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// This removes handlers from the page being left. It is not subscribed in the constructor, so
-    /// it runs only if it is attached somewhere else.
+    /// This removes handlers from the page being left.
     /// </summary>
     private void Frame_Navigating(object sender, NavigatingCancelEventArgs e)
     {
@@ -849,9 +849,10 @@ public sealed partial class MainWindow : Window
         try
         {
             HWND hWnd = (HWND)WindowNative.GetWindowHandle(this);
-            // WINDOWPLACEMENT normally needs its length field set before the call; if the call
-            // fails, the window is reported as not maximized.
+            // WINDOWPLACEMENT needs its length field set before the call; if the call fails, the
+            // window is reported as not maximized.
             Windows.Win32.UI.WindowsAndMessaging.WINDOWPLACEMENT wINDOWPLACEMENT = new Windows.Win32.UI.WindowsAndMessaging.WINDOWPLACEMENT();
+            wINDOWPLACEMENT.length = (uint)System.Runtime.InteropServices.Marshal.SizeOf<Windows.Win32.UI.WindowsAndMessaging.WINDOWPLACEMENT>();
 
             if (GetWindowPlacement(hWnd, ref wINDOWPLACEMENT))
             {

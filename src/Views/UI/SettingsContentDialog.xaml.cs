@@ -122,6 +122,23 @@ namespace cti_win.Sources.Views.UI
             }
         }
 
+        /// <summary>
+        /// Shows the logged-in user's extension, its line's name and its TAPI state.
+        /// </summary>
+        public void RefreshTAPI()
+        {
+            UserInfosEvent? userInfosEvent = UserInfos_Singleton.Instance.GetUserInfosEvent();
+            if (userInfosEvent == null || userInfosEvent.Object == null || !userInfosEvent.Object.Success || userInfosEvent.Object.UserData == null)
+            {
+                this.TAPILoggedUserTextBlock.Text = "TAPINoUserLogged".GetLocalized();
+                this.TAPIStatusTextBlock.Text = "";
+                return;
+            }
+            string ext = userInfosEvent.Object.UserData.Extension;
+            this.TAPILoggedUserTextBlock.Text = $"{ext} - {TAPI_Singleton.Instance.GetExtName(ext)}";
+            this.TAPIStatusTextBlock.Text = TAPI_Singleton.Instance.IsExtRegistered(ext).ToString().GetLocalized();
+        }
+
         private void RefreshShortcuts()
         {
             // This is cleared first so that a failed read inside the try cannot leave an older
@@ -342,9 +359,6 @@ namespace cti_win.Sources.Views.UI
         {
             string currentClientOrigin = MyUtils.ReadSettingAsString("ClientOrigin");
             string newClientOrigin = this.ClientOriginComboBox.SelectedValue as string ?? "";
-            // The stored origin is read under the key "ClientOrigin", but DoGetUrl saves it under
-            // "clientOrigin". Whether these are the same entry depends on how MyUtils compares
-            // keys.
             if (!currentClientOrigin.Equals(newClientOrigin))
             {
                 this.ClientOriginProgressBar.Visibility = Visibility.Visible;
@@ -384,7 +398,7 @@ namespace cti_win.Sources.Views.UI
             this.ErrorInfoBar.IsOpen = false;
             // The origin is saved before CtiUrl. If the second write fails, the origin is already
             // stored while the URL is not, and ClientOriginChanged is not raised.
-            if (!MyUtils.AddUpdateAppSettings("clientOrigin", newClientOrigin))
+            if (!MyUtils.AddUpdateAppSettings("ClientOrigin", newClientOrigin))
             {
                 this.ErrorInfoBar.Message = "Error while saving settings (CODE 1).";
                 this.ErrorInfoBar.Severity = InfoBarSeverity.Error;
@@ -665,9 +679,7 @@ namespace cti_win.Sources.Views.UI
         {
             // Capture runs in PreviewKeyDown, and every key handler marks the event handled. Typed
             // characters therefore never reach the TextBox, and its Text changes only when
-            // HandleKeyBoardEvent sets it. The TextChanged summary says Back clears the box, but
-            // Back is handled here as well: without modifiers it is not in the 112 to 135 range,
-            // so it is dropped.
+            // HandleKeyBoardEvent sets it, or empties it on a bare Back.
             HandleKeyBoardEvent(sender as TextBox, e);
             e.Handled = true;
         }
@@ -771,6 +783,13 @@ namespace cti_win.Sources.Views.UI
                     if ((int)e.Key >= 112 && (int)e.Key <= 135)
                     {
                         //we authorize these keys without combination
+                    }
+                    else if (e.Key == Windows.System.VirtualKey.Back)
+                    {
+                        // Back alone clears the box, and TextChanged removes the shortcut
+                        textBox.Text = "";
+                        e.Handled = true;
+                        return;
                     }
                     else
                     {
