@@ -62,6 +62,9 @@ namespace cti_win
             _mainWindow = new MainWindow(arguments);
             _mainWindow.ExitApplication += (sender, e) =>
             {
+                // Closing the window first saves its size and place; Exit has set _exitAsk, so the
+                // close goes through.
+                _mainWindow.Close();
                 Logger.ShutdownNLog();
                 Exit();
             };
@@ -71,16 +74,23 @@ namespace cti_win
             ToastNotificationManagerCompat.OnActivated += toastArgs =>
             {
                 ToastArguments toastArguments = ToastArguments.Parse(toastArgs.Argument);
-                _mainWindow.DispatcherQueue.TryEnqueue(async () => await _mainWindow.OnToastNotificationActivatedAsync(toastArguments));
+                _mainWindow.DispatcherQueue.TryEnqueue(async () =>
+                {
+                    if (!toastArguments.Contains("ignore"))
+                    {
+                        _mainWindow.OpenWindow();
+                    }
+                    await _mainWindow.OnToastNotificationActivatedAsync(toastArguments);
+                });
             };
 
+            // The window's bindings (the tray icon's commands among them) start on its first
+            // activation, so it is activated even when it starts in the tray.
+            _mainWindow.Activate();
             if (MyUtils.ReadSettingAsBool("StartMinimized") == true)
             {
                 _mainWindow.TaskbarIcon.ForceCreate();
-            }
-            else
-            {
-                _mainWindow.Activate();
+                _mainWindow.DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, _mainWindow.ShowHideWindow);
             }
         }
 
@@ -120,7 +130,14 @@ namespace cti_win
                 .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value)
                 .SkipWhile(a => a.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
                 .ToArray();
-            _mainWindow.DispatcherQueue.TryEnqueue(async () => await _mainWindow.OnLaunchedWithArgsAsync(arguments));
+            // A launch that brings no call shows the running window.
+            _mainWindow.DispatcherQueue.TryEnqueue(async () =>
+            {
+                if (await _mainWindow.OnLaunchedWithArgsAsync(arguments) == MainWindow.LAUNCH_EVENT_RESULT.EVENT_IGNORED)
+                {
+                    _mainWindow.OpenWindow();
+                }
+            });
         }
     }
 }
