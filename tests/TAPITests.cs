@@ -83,16 +83,18 @@ public class TAPITests : IDisposable
     public async Task AnswerAndDisconnect_ActOnTheLinesCallsAndReportTrue()
     {
         await Initialize("101", "101");
-        await Tapi.MakeCallAsync("101", "0612345678");
+        await Tapi.MakeCallAsync("102", "101");
 
+        Assert.False(await Tapi.AnswerCallAsync("102"));
         Assert.True(await Tapi.AnswerCallAsync("101"));
+        Assert.Contains("[CIS_CALLERIDNUMBER=102]", _events[^1].callInfoString);
         Assert.True(await Tapi.DisconnectCallAsync("101"));
         Assert.True(await Tapi.MakeCallAsync("101", "0698765432", 1, 8, true, 8, (int)QOS_SERVICE_LEVEL.QSL_NEEDED));
         Assert.True(await Tapi.DisconnectCurrentCallAsync());
 
         Assert.Equal(new CALL_STATE?[]
         {
-            CALL_STATE.CS_IDLE, CALL_STATE.CS_INPROGRESS, CALL_STATE.CS_CONNECTED, CALL_STATE.CS_DISCONNECTED,
+            CALL_STATE.CS_OFFERING, CALL_STATE.CS_CONNECTED, CALL_STATE.CS_DISCONNECTED,
             CALL_STATE.CS_IDLE, CALL_STATE.CS_INPROGRESS, CALL_STATE.CS_DISCONNECTED,
         }, States());
         Assert.False(await Tapi.AnswerCallAsync("999"));

@@ -23,9 +23,18 @@ namespace cti_win.Sources.Datas
         public string ToStringForTextBox()
         {
             List<string> parts = new List<string>();
-            if (CommandOrControl) parts.Add("Ctrl");
-            if (Alt) parts.Add("Alt");
-            if (Shift) parts.Add("Shift");
+            if (CommandOrControl)
+            {
+                parts.Add("Ctrl");
+            }
+            if (Alt)
+            {
+                parts.Add("Alt");
+            }
+            if (Shift)
+            {
+                parts.Add("Shift");
+            }
             parts.Add(InputKey);
             return string.Join(" + ", parts);
         }
@@ -36,9 +45,17 @@ namespace cti_win.Sources.Datas
         /// </summary>
         public int CompareTo(Shortcut? other)
         {
-            if (other == null) return 1;
-            static string Combination(Shortcut s) => $"{s.CommandOrControl}{s.Alt}{s.Shift}{VirtualKeyMapper.GetVirtualKeyFromString(s.InputKey, s.From3CX)?.ToString() ?? s.InputKey}";
+            if (other == null)
+            {
+                return 1;
+            }
             return string.CompareOrdinal(Combination(this), Combination(other));
+        }
+
+        private static string Combination(Shortcut shortcut)
+        {
+            string key = VirtualKeyMapper.GetVirtualKeyFromString(shortcut.InputKey, shortcut.From3CX)?.ToString() ?? shortcut.InputKey;
+            return $"{shortcut.CommandOrControl}{shortcut.Alt}{shortcut.Shift}{key}";
         }
     }
 

@@ -2,7 +2,9 @@
 // Multiline TAPI driver; used on Linux only, where neither exists. Its lines come from the
 // TAPI3LIB_ADDRESSES environment variable, named as the driver names them ("101: Alice;102: Bob"),
 // read by Initialize. Calls are kept per line; each change of a call's state raises TE_CALLSTATE on
-// a line that is registered for notifications, when the event filter lets it through.
+// a line that is registered for notifications, when the event filter lets it through. A call to the
+// number of one of these lines rings there (CS_OFFERING) until it is answered; both ends then stay
+// joined until either hangs up.
 namespace TAPI3Lib
 {
     public enum TAPI_EVENT
@@ -165,6 +167,11 @@ namespace TAPI3Lib
             }
         }
 
+        internal Line? FindLine(string number)
+        {
+            return _lines.FirstOrDefault(line => line.Number == number);
+        }
+
         internal void CallStateChanged(Call call)
         {
             if ((EventFilter & (int)TAPI_EVENT.TE_CALLSTATE) != 0 && _registrations.ContainsValue(call.Line))
@@ -176,12 +183,12 @@ namespace TAPI3Lib
 
     internal class Line : ITAddress
     {
-        private readonly TAPIClass _tapi;
+        internal readonly TAPIClass Tapi;
         internal readonly List<Call> Calls = new();
 
         public Line(TAPIClass tapi, string name)
         {
-            _tapi = tapi;
+            Tapi = tapi;
             AddressName = name;
         }
 
@@ -196,7 +203,7 @@ namespace TAPI3Lib
 
         public ITBasicCallControl CreateCall(string pDestAddress, int lAddressType, int lMediaTypes)
         {
-            Call call = new Call(this, pDestAddress);
+            Call call = new Call(this, Number, AddressName, pDestAddress);
             Calls.Add(call);
             call.MoveTo(CALL_STATE.CS_IDLE);
             return call;
@@ -204,18 +211,23 @@ namespace TAPI3Lib
 
         internal void Raise(Call call)
         {
-            _tapi.CallStateChanged(call);
+            Tapi.CallStateChanged(call);
         }
     }
 
     internal class Call : ITCallInfo, ITBasicCallControl
     {
+        private readonly string _callerNumber;
+        private readonly string _callerName;
         private readonly string _destination;
         internal readonly Line Line;
+        private Call? _peer;
 
-        public Call(Line line, string destination)
+        public Call(Line line, string callerNumber, string callerName, string destination)
         {
             Line = line;
+            _callerNumber = callerNumber;
+            _callerName = callerName;
             _destination = destination;
         }
 
@@ -236,15 +248,20 @@ namespace TAPI3Lib
         {
             Expect(CALL_STATE.CS_IDLE);
             MoveTo(CALL_STATE.CS_INPROGRESS);
+            Line? called = Line.Tapi.FindLine(_destination);
+            if (called != null)
+            {
+                _peer = new Call(called, _callerNumber, _callerName, _destination) { _peer = this };
+                called.Calls.Add(_peer);
+                _peer.MoveTo(CALL_STATE.CS_OFFERING);
+            }
         }
 
         public void Answer()
         {
-            if (CallState != CALL_STATE.CS_INPROGRESS && CallState != CALL_STATE.CS_OFFERING)
-            {
-                throw new InvalidOperationException($"Can't answer a call in {CallState}");
-            }
+            Expect(CALL_STATE.CS_OFFERING);
             MoveTo(CALL_STATE.CS_CONNECTED);
+            _peer?.MoveTo(CALL_STATE.CS_CONNECTED);
         }
 
         public void Disconnect(DISCONNECT_CODE code)
@@ -254,6 +271,10 @@ namespace TAPI3Lib
                 throw new InvalidOperationException("The call is already disconnected");
             }
             MoveTo(CALL_STATE.CS_DISCONNECTED);
+            if (_peer != null && _peer.CallState != CALL_STATE.CS_DISCONNECTED)
+            {
+                _peer.MoveTo(CALL_STATE.CS_DISCONNECTED);
+            }
         }
 
         public void SetQOS(int lMediaType, QOS_SERVICE_LEVEL ServiceLevel)
@@ -267,9 +288,9 @@ namespace TAPI3Lib
             switch (CallInfoString)
             {
                 case CALLINFO_STRING.CIS_CALLERIDNAME:
-                    return Line.AddressName;
+                    return _callerName;
                 case CALLINFO_STRING.CIS_CALLERIDNUMBER:
-                    return Line.Number;
+                    return _callerNumber;
                 case CALLINFO_STRING.CIS_CALLEDIDNUMBER:
                     return _destination;
                 default:
