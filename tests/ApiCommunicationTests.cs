@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Web;
 using cti_win.Sources.Logic;
 using cti_win.Sources.Utils;
@@ -101,5 +104,21 @@ public class ApiCommunicationTests
             Assert.False(download.Result);
             Assert.Equal("", download.FilePath);
         }
+
+        // The connection drops halfway through the installer.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            await stream.ReadAsync(new byte[4096]);
+            await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 100000\r\n\r\n" + new string('x', 50000)));
+        });
+        MyUtils.AddUpdateAppSettings("CheckUpdateEntryPoint", $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}");
+        var cut = await new ApiCommunication().DownloadUpdate("1.3.0", "cti-test-cut.msix");
+        listener.Stop();
+        Assert.False(cut.Result);
+        Assert.Equal("", cut.FilePath);
     }
 }

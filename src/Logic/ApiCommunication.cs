@@ -402,10 +402,8 @@ namespace cti_win.Sources.Logic
         {
             try
             {
-                httpClient = new HttpClient();
-                httpClient.Timeout = TimeSpan.FromDays(1); // Désactiver le timeout pour les gros fichiers
-
-
+                // The client's timeout covers the headers only: the content is read after GetAsync
+                // returns, and a stalled download is stopped by the timer instead.
                 using (HttpResponseMessage response = await httpClient.GetAsync(_downloadUrl, HttpCompletionOption.ResponseHeadersRead))
                 {
 
@@ -455,6 +453,7 @@ namespace cti_win.Sources.Logic
             catch(Exception e)
             {
                 Logger.Instance.Error(this, $"DownloadFileFromHttpResponseMessage: Exception", e);
+                throw;
             }
 
             Logger.Instance.Info(this, $"DownloadFileFromHttpResponseMessage: FINISHED");
@@ -513,8 +512,6 @@ namespace cti_win.Sources.Logic
                                 {
                                     TriggerProgressChanged(totalDownloadSize, totalBytesRead);
                                 }
-
-                                lastTotalBytesRead = totalBytesRead;
                             }
                         }
                         while (isMoreToRead);
@@ -522,6 +519,7 @@ namespace cti_win.Sources.Logic
                     catch (Exception e)
                     {
                         Logger.Instance.Error(this, $"ProcessContentStream (1): Exception", e);
+                        throw;
                     }
                 }
 
@@ -529,6 +527,7 @@ namespace cti_win.Sources.Logic
             catch (Exception e)
             {
                 Logger.Instance.Error(this, $"ProcessContentStream (2): Exception", e);
+                throw;
             }
 
             Logger.Instance.Info(this, $"ProcessContentStream: FINISHED");
@@ -548,6 +547,7 @@ namespace cti_win.Sources.Logic
             else
             {
                 _countForTimeout = 0;
+                lastTotalBytesRead = totalBytesRead;
             }
 
             if (_countForTimeout >= 120)
