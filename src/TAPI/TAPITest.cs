@@ -86,6 +86,7 @@ namespace cti_win.Sources.TAPI
                 CleanListBasicCallControl();
                 CleanRegisteredToken();
                 CleanITAddresses();
+                return true;
             }
             catch (Exception e)
             {
