@@ -1,4 +1,5 @@
 using System.Configuration;
+using System.Globalization;
 using cti_win.Sources.Utils;
 using Windows.Storage;
 
@@ -68,6 +69,16 @@ public class SettingsTests
         Assert.Equal(new bool?[] { true, false, null, null, null },
             new[] { "bool", "boolText", "other", "int", "missing" }.Select(MyUtils.ReadSettingAsBool));
         Assert.Equal("maybe", MyUtils.ReadSettingAsString("other"));
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+        try
+        {
+            Assert.Equal(4.5, MyUtils.ReadSettingAsDouble("text"));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
         Assert.Null(MyUtils.ReadSettingAsString("int"));
         Assert.Null(MyUtils.ReadSettingAsString("missing"));
     }

@@ -385,9 +385,9 @@ namespace cti_win.Sources.Utils
                     value = localSettings.Containers[actualVersion].Values[key];
                     if (value is string)
                     {
-                        // Parses using the current culture, so "1.5" may fail or misparse where
-                        // the decimal separator is a comma.
-                        return Convert.ToDouble((String)localSettings.Containers[actualVersion].Values[key]);
+                        // Parses with the invariant culture, as App.config writes "1.5" whatever the
+                        // system's decimal separator.
+                        return Convert.ToDouble((String)localSettings.Containers[actualVersion].Values[key], System.Globalization.CultureInfo.InvariantCulture);
                     }
                 }
             }
