@@ -227,7 +227,7 @@ public sealed partial class MainWindow : Window
         _checkTimer.Enabled = true;
     }
 
-    private void CheckTimer_Elapsed(object sender, ElapsedEventArgs e)
+    private async void CheckTimer_Elapsed(object sender, ElapsedEventArgs e)
     {
         try
         {
@@ -250,12 +250,13 @@ public sealed partial class MainWindow : Window
                 return;
             }
 
-            // The task is not awaited, so the state is recorded before the initialization
-            // finishes, and errors are logged inside HandleProcessRunning.
-            HandleProcessRunning(newProcessRunningEnum);
-            // This is updated only after a poll that acted; an exception thrown before this point
-            // leaves the old state, so the next poll tries again.
-            _lastProcessRunningEnum = newProcessRunningEnum;
+            // The state is recorded only once HandleProcessRunning has done its work; a failed
+            // TAPI initialization, or an exception, leaves the old state, so the next poll tries
+            // again.
+            if (await HandleProcessRunning(newProcessRunningEnum))
+            {
+                _lastProcessRunningEnum = newProcessRunningEnum;
+            }
 
         }
         catch (Exception ex)
@@ -265,10 +266,11 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// This can run on a timer thread, so UI work is sent to the dispatcher below.
+    /// This can run on a timer thread, so UI work is sent to the dispatcher below. Returns false
+    /// when TAPI could not be set up for the user.
     /// </summary>
-    private async Task HandleProcessRunning(ProcessRunningEnum processRunningEnum) { 
-        
+    private async Task<bool> HandleProcessRunning(ProcessRunningEnum processRunningEnum) { 
+        bool done = true;
         try
         {
             if (processRunningEnum == ProcessRunningEnum.NOT_RUNNING)
@@ -286,7 +288,7 @@ public sealed partial class MainWindow : Window
                 // no physical phone; in every other case it is cleaned up.
                 if (userInfosEvent != null && userInfosEvent.Object != null && userInfosEvent.Object.UserData != null && userInfosEvent.Object.Success && !userInfosEvent.Object.UserData.PhysicalPhone) {
                     Logger.Instance.Debug(this, $"HandleProcessRunning: user ext[{userInfosEvent.Object.UserData.Extension}] is logged and does not have a physical phone, trying to initialize TAPI...");
-                    await TAPIUtils.InitializeTAPI(userInfosEvent.Object.UserData.Extension, false);
+                    done = await TAPIUtils.InitializeTAPI(userInfosEvent.Object.UserData.Extension, false) == TAPIResultEnum.TAPI_EXT_REGISTERED;
                 } else
                 {
                     Logger.Instance.Debug(this, $"HandleProcessRunning: user is not logged or has a physical phone, not need for TAPI");
@@ -306,7 +308,9 @@ public sealed partial class MainWindow : Window
         } catch (Exception ex)
         {
             Logger.Instance.Error(this, nameof(HandleProcessRunning), ex);
+            done = false;
         }
+        return done;
     }
 
     /// <summary>

@@ -27,6 +27,7 @@ namespace cti_win.Sources.Views;
 public sealed partial class WebView : Page
 {
     private bool _updateAvailable = false;
+    private bool _permissionRequestsAdded = false;
     private GardedexCtiArgs? _launchedGardedexCtiArgs;
     private UserInfosEvent? _userInfosEvent;
     private Queue<GardedexCtiArgs> _gardedexCtiArgsQueue;
@@ -202,9 +203,8 @@ public sealed partial class WebView : Page
         {
             Logger.Instance.Debug(this, "MyWebView_NavigationCompleted: LOGIN PAGE");
             ErrorInfoBar.IsOpen = false;
-            // PermissionRequests subscribes handlers each time this branch runs. Each visit to the
-            // login page therefore adds another PermissionRequested and ScriptDialogOpening
-            // subscription and another request filter.
+            // PermissionRequests subscribes its handlers and request filter at the first visit
+            // to the login page only.
             await PermissionRequests();
 
             // Reset previous data saved
@@ -704,6 +704,11 @@ public sealed partial class WebView : Page
     private async Task PermissionRequests()
     {
         Logger.Instance.Debug(this, "PermissionRequests");
+        if (_permissionRequestsAdded)
+        {
+            return;
+        }
+        _permissionRequestsAdded = true;
         await MyWebView.EnsureCoreWebView2Async();
         MyWebView.CoreWebView2.PermissionRequested += CoreWebView2_PermissionRequested;
         MyWebView.CoreWebView2.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
@@ -787,8 +792,12 @@ public sealed partial class WebView : Page
             // don't open new window
             args.Handled = true;
 
-            // open default browser with url
-            Launcher.LaunchUriAsync(new Uri(args.Uri));
+            // open default browser with url; other schemes would start whatever handles them
+            var uri = new Uri(args.Uri);
+            if (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
+            {
+                Launcher.LaunchUriAsync(uri);
+            }
         }
         catch (Exception ex)
         {
