@@ -102,7 +102,6 @@ namespace cti_win.Sources.Utils
                 // Runs even when the source file is absent, so the shortcut can point at a file
                 // that does not exist.
                 MyUtils.CheckAndCreateShortcutForLink(destFile, true);
-                localFile = null;
             }
             catch (Exception exc)
             {
@@ -273,17 +272,17 @@ namespace cti_win.Sources.Utils
                 Logger.Instance.Debug(nameof(MyUtils), "CleanOldFiles: Deleting old CTI files.... [" + myDocuments + "]");
                 if (Directory.Exists(myDocuments))
                 {
-                    String ct1link = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + "\\CTI\\cti_link.exe";
-                    if (File.Exists(ct1link))
+                    String ctiLink = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + "\\CTI\\cti_link.exe";
+                    if (File.Exists(ctiLink))
                     {
                         Logger.Instance.Debug(nameof(MyUtils), "CleanOldFiles: Deleting old cti_link.exe : " + myDocuments);
-                        File.Delete(ct1link);
+                        File.Delete(ctiLink);
                     }
-                    String cti1log = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + "\\CTI\\cti.log";
-                    if (File.Exists(cti1log))
+                    String ctiLog = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + "\\CTI\\cti.log";
+                    if (File.Exists(ctiLog))
                     {
                         Logger.Instance.Debug(nameof(MyUtils), "CleanOldFiles: Deleting old CTI directory : " + myDocuments);
-                        File.Delete(cti1log);
+                        File.Delete(ctiLog);
                     }
                 }
             }
@@ -357,37 +356,28 @@ namespace cti_win.Sources.Utils
                 ApplicationDataContainer localSettings = Windows.Storage.ApplicationData.Current.LocalSettings;
                 if (localSettings.Containers.ContainsKey(actualVersion) && localSettings.Containers[actualVersion].Values.ContainsKey(key))
                 {
-                    object value;
-                    value = localSettings.Containers[actualVersion].Values[key];
+                    object value = localSettings.Containers[actualVersion].Values[key];
                     if (value is Double)
                     {
-                        Double result = (double)value;
-                        return result;
+                        return (Double)value;
                     }
-                    value = localSettings.Containers[actualVersion].Values[key];
                     if (value is Int32)
                     {
-                        Int32 result = (Int32)value;
-                        return result;
+                        return (Int32)value;
                     }
-                    value = localSettings.Containers[actualVersion].Values[key];
                     if (value is Single)
                     {
-                        Single result = (Single)value;
-                        return result;
+                        return (Single)value;
                     }
-                    value = localSettings.Containers[actualVersion].Values[key];
                     if (value is long)
                     {
-                        long result = (long)value;
-                        return result;
+                        return (long)value;
                     }
-                    value = localSettings.Containers[actualVersion].Values[key];
                     if (value is string)
                     {
                         // Parses with the invariant culture, as App.config writes "1.5" whatever the
                         // system's decimal separator.
-                        return Convert.ToDouble((String)localSettings.Containers[actualVersion].Values[key], System.Globalization.CultureInfo.InvariantCulture);
+                        return Convert.ToDouble((String)value, System.Globalization.CultureInfo.InvariantCulture);
                     }
                 }
             }
@@ -413,17 +403,14 @@ namespace cti_win.Sources.Utils
                 ApplicationDataContainer localSettings = Windows.Storage.ApplicationData.Current.LocalSettings;
                 if (localSettings.Containers.ContainsKey(actualVersion) && localSettings.Containers[actualVersion].Values.ContainsKey(key))
                 {
-                    object value;
-                    value = localSettings.Containers[actualVersion].Values[key];
+                    object value = localSettings.Containers[actualVersion].Values[key];
                     if (value is Boolean)
                     {
-                        Boolean result = (Boolean)value;
-                        return result;
+                        return (Boolean)value;
                     }
-                    value = localSettings.Containers[actualVersion].Values[key];
                     if (value is string)
                     {
-                        return Convert.ToBoolean((String)localSettings.Containers[actualVersion].Values[key]);
+                        return Convert.ToBoolean((String)value);
                     }
                 }
             }
@@ -460,7 +447,7 @@ namespace cti_win.Sources.Utils
             }
             catch (Exception err)
             {
-                Logger.Instance.Error(nameof(MyUtils), "ReadAllSettings", err);
+                Logger.Instance.Error(nameof(MyUtils), nameof(AddUpdateAppSettings), err);
             }
             return false;
         }
@@ -468,19 +455,19 @@ namespace cti_win.Sources.Utils
         /// Joins the first three dot-separated parts, e.g. "1.2.3" gives 123. Fewer than three
         /// parts throw, and null throws at Trim. Empty or blank gives 0.
         /// </summary>
-        public static int ConvertToInt(String tmp)
+        public static int ConvertToInt(String version)
         {
-            tmp = tmp.Trim();
-            if (!string.IsNullOrEmpty(tmp))
+            version = version.Trim();
+            if (!string.IsNullOrEmpty(version))
             {
-                String s3 = "";
-                String[] pieces = tmp.Split(".");
+                String digits = "";
+                String[] pieces = version.Split(".");
                 for (int i = 0; i < 3; i++)
                 {
-                    s3 += pieces[i];
+                    digits += pieces[i];
                 }
 
-                return Int32.Parse(s3);
+                return Int32.Parse(digits);
             }
             return 0;
         }
