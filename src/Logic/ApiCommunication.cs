@@ -308,8 +308,8 @@ namespace cti_win.Sources.Logic
                     _httpClientDownloadWithProgress.DownloadTimeout += _httpClientDownloadWithProgress_DownloadTimeout;
 
                     Logger.Instance.Debug(this, $"DownloadUpdate...");
-                    bool bb = await _httpClientDownloadWithProgress.StartDownload(_httpClient);
-                    if(bb)
+                    bool downloaded = await _httpClientDownloadWithProgress.StartDownload(_httpClient);
+                    if(downloaded)
                     {
                         result.FilePath = destinationFile;
                         result.Result = true;

@@ -176,7 +176,7 @@ namespace cti_win.Sources.Logic
 
                 if (File.Exists(absoluteFilename))
                 {
-                    Logger.Instance.Debug("MyUtils", "Parse3CXLogAndStoreShortcutDataAsync : log file found, searching shortcut configuration...");
+                    Logger.Instance.Debug("ShortcutUtils", "Parse3CXLogAndStoreShortcutDataAsync : log file found, searching shortcut configuration...");
 
                     string logContent = await File.ReadAllTextAsync(absoluteFilename);
                     // An existing but empty file is reported as SHORTCUT_LOG_EMPTY, not as missing
@@ -188,7 +188,7 @@ namespace cti_win.Sources.Logic
 
                         if (matches.Count > 0)
                         {
-                            Logger.Instance.Debug("MyUtils", $"Parse3CXLogAndStoreShortcutDataAsync : found {matches.Count} shortcut configuration(s)");
+                            Logger.Instance.Debug("ShortcutUtils", $"Parse3CXLogAndStoreShortcutDataAsync : found {matches.Count} shortcut configuration(s)");
                             // A conversion, parse or save failure is logged here and ends as
                             // SHORTCUT_UNKNOWN_ERROR.
                             try
@@ -257,8 +257,7 @@ namespace cti_win.Sources.Logic
             // adjacent objects "}{" get a separating comma, and bare keys are quoted. Example: "{
             // shortcuts: [ {id: 'a'} {id: 'b'} ] }" becomes "{ "shortcuts": [ {"id": "a"},{"id":
             // "b"} ] }".
-            string json = Regex.Replace(Regex.Replace(input.Replace("\'", "\""), @"}\s*{", "},{"), @"(\w+):", "\"$1\":");
-            return json;
+            return Regex.Replace(Regex.Replace(input.Replace("\'", "\""), @"}\s*{", "},{"), @"(\w+):", "\"$1\":");
         }
 
         public static ShortcutsData? JSONToShortcutData(string json)
@@ -275,8 +274,7 @@ namespace cti_win.Sources.Logic
                         DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
                     };
                     // Invalid JSON throws here and is logged, so the method returns null.
-                    ShortcutsData? sd = JsonSerializer.Deserialize<ShortcutsData>(json, options);
-                    return sd;
+                    return JsonSerializer.Deserialize<ShortcutsData>(json, options);
                 }
             }
             catch (Exception ex)
@@ -299,8 +297,7 @@ namespace cti_win.Sources.Logic
                         PropertyNameCaseInsensitive = true,
                         DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
                     };
-                    ShortcutsData? sd = JsonSerializer.Deserialize<ShortcutsData>(shortcutsAsString, options);
-                    return sd;
+                    return JsonSerializer.Deserialize<ShortcutsData>(shortcutsAsString, options);
                 }
             }
             catch (Exception ex)
