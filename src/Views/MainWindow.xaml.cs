@@ -141,15 +141,15 @@ public sealed partial class MainWindow : Window
                 // The foreground check is 1 when active, 0 when not, and -1 when the window info
                 // could not be read.
                 int foreground = IsWindowForeground();
-                bool isOnMainPageAsync = await myWebView.IsOnMainPageAsync();
+                bool isOnMainPage = await myWebView.IsOnMainPageAsync();
 
                 // A toast is shown when the window is hidden, is not the active window, or is not
                 // on the main page. A foreground value of -1, meaning the window info could not be
                 // read, counts as foreground here.
-                if (!Visible || foreground == 0 || !isOnMainPageAsync)
+                if (!Visible || foreground == 0 || !isOnMainPage)
                 {
                     Logger.Instance.Debug(this, $"OnLaunchedWithArgsAsync: not visible/foreground or not on the main page, showing a toast");
-                    ShowCallEventToast(gardedexCtiArgs, Visible, foreground, !isOnMainPageAsync);
+                    ShowCallEventToast(gardedexCtiArgs, Visible, foreground, !isOnMainPage);
                 }
 
                 Logger.Instance.Debug(this, $"OnLaunchedWithArgsAsync: visible, passing event to webview...");
@@ -668,7 +668,7 @@ public sealed partial class MainWindow : Window
 
             if (Frame.Content is WebView myWebView)
             {
-                myWebView.ClientOriginChangedAsync();
+                myWebView.ClientOriginChanged();
             }
         };
         _settingsContentDialog.EnableDevToolsChanged += (sender, e) =>
@@ -722,13 +722,13 @@ public sealed partial class MainWindow : Window
             Logger.Instance.Debug(this, $"GetWindowInfo.rect.Height: {rect?.Height}");
         }
 
-        Rect? _rect = GetWindowRect();
-        if (_rect != null)
+        Rect? windowRect = GetWindowRect();
+        if (windowRect != null)
         {
-            Logger.Instance.Debug(this, $"GetWindowRect.rect.X: {_rect?.X}");
-            Logger.Instance.Debug(this, $"GetWindowRect.rect.Y: {_rect?.Y}");
-            Logger.Instance.Debug(this, $"GetWindowRect.rect.Width: {_rect?.Width}");
-            Logger.Instance.Debug(this, $"GetWindowRect.rect.Height: {_rect?.Height}");
+            Logger.Instance.Debug(this, $"GetWindowRect.rect.X: {windowRect?.X}");
+            Logger.Instance.Debug(this, $"GetWindowRect.rect.Y: {windowRect?.Y}");
+            Logger.Instance.Debug(this, $"GetWindowRect.rect.Width: {windowRect?.Width}");
+            Logger.Instance.Debug(this, $"GetWindowRect.rect.Height: {windowRect?.Height}");
         }
 
         // The maximized flag is stored along with the bounds. AppWindow bounds are stored always,
@@ -742,21 +742,21 @@ public sealed partial class MainWindow : Window
         MyUtils.AddUpdateAppSettings("w_width", AppWindow.Size.Width);
         MyUtils.AddUpdateAppSettings("w_height", AppWindow.Size.Height);
 
-        Rect? rect2 = DwmGetWindowAttribute();
-        if (rect2 != null)
+        Rect? frameBounds = DwmGetWindowAttribute();
+        if (frameBounds != null)
         {
-            Logger.Instance.Debug(this, $"DwmGetWindowAttribute.rect.X: {rect2?.X}");
-            Logger.Instance.Debug(this, $"DwmGetWindowAttribute.rect.Y: {rect2?.Y}");
-            Logger.Instance.Debug(this, $"DwmGetWindowAttribute.rect.Width: {rect2?.Width}");
-            Logger.Instance.Debug(this, $"DwmGetWindowAttribute.rect.Height: {rect2?.Height}");
+            Logger.Instance.Debug(this, $"DwmGetWindowAttribute.rect.X: {frameBounds?.X}");
+            Logger.Instance.Debug(this, $"DwmGetWindowAttribute.rect.Y: {frameBounds?.Y}");
+            Logger.Instance.Debug(this, $"DwmGetWindowAttribute.rect.Width: {frameBounds?.Width}");
+            Logger.Instance.Debug(this, $"DwmGetWindowAttribute.rect.Height: {frameBounds?.Height}");
 
             // The extended frame bounds leave out the invisible resize border that the AppWindow
             // and GetWindowRect values include, so these hold the visible frame.
-            MyUtils.AddUpdateAppSettings("real_w_left", rect2?.X);
-            MyUtils.AddUpdateAppSettings("real_w_top", rect2?.Y);
+            MyUtils.AddUpdateAppSettings("real_w_left", frameBounds?.X);
+            MyUtils.AddUpdateAppSettings("real_w_top", frameBounds?.Y);
 
-            MyUtils.AddUpdateAppSettings("real_w_width", rect2?.Width);
-            MyUtils.AddUpdateAppSettings("real_w_height", rect2?.Height);
+            MyUtils.AddUpdateAppSettings("real_w_width", frameBounds?.Width);
+            MyUtils.AddUpdateAppSettings("real_w_height", frameBounds?.Height);
         }
     }
 
@@ -803,10 +803,10 @@ public sealed partial class MainWindow : Window
         try
         {
             HWND hWnd = (HWND)WindowNative.GetWindowHandle(this);
-            Windows.Win32.UI.WindowsAndMessaging.WINDOWINFO wINDOWINFO = new Windows.Win32.UI.WindowsAndMessaging.WINDOWINFO();
-            if (Windows.Win32.PInvoke.GetWindowInfo(hWnd, ref wINDOWINFO))
+            Windows.Win32.UI.WindowsAndMessaging.WINDOWINFO windowInfo = new Windows.Win32.UI.WindowsAndMessaging.WINDOWINFO();
+            if (Windows.Win32.PInvoke.GetWindowInfo(hWnd, ref windowInfo))
             {
-                RECT rect = wINDOWINFO.rcWindow;
+                RECT rect = windowInfo.rcWindow;
                 return new Rect(rect.X, rect.Y, rect.Width, rect.Height);
             }
         }
@@ -822,13 +822,13 @@ public sealed partial class MainWindow : Window
         try
         {
             HWND hWnd = (HWND)WindowNative.GetWindowHandle(this);
-            Windows.Win32.UI.WindowsAndMessaging.WINDOWINFO wINDOWINFO = new Windows.Win32.UI.WindowsAndMessaging.WINDOWINFO();
-            if (Windows.Win32.PInvoke.GetWindowInfo(hWnd, ref wINDOWINFO))
+            Windows.Win32.UI.WindowsAndMessaging.WINDOWINFO windowInfo = new Windows.Win32.UI.WindowsAndMessaging.WINDOWINFO();
+            if (Windows.Win32.PInvoke.GetWindowInfo(hWnd, ref windowInfo))
             {
-                Logger.Instance.Info(this, $"IsWindowForeground wINDOWINFO.dwWindowStatus[{wINDOWINFO.dwWindowStatus}]"); // 1 => WS_ACTIVECAPTION [For the window captions, This flag is set if the window is active.]
+                Logger.Instance.Info(this, $"IsWindowForeground windowInfo.dwWindowStatus[{windowInfo.dwWindowStatus}]"); // 1 => WS_ACTIVECAPTION [For the window captions, This flag is set if the window is active.]
                 // Only an exact status of 1 counts as active; any other value is treated as not in
                 // the foreground.
-                if (wINDOWINFO.dwWindowStatus == 1)
+                if (windowInfo.dwWindowStatus == 1)
                 {
                     Logger.Instance.Info(this, $"IsWindowForeground TRUE");
                     return 1;
@@ -855,12 +855,12 @@ public sealed partial class MainWindow : Window
             HWND hWnd = (HWND)WindowNative.GetWindowHandle(this);
             // WINDOWPLACEMENT needs its length field set before the call; if the call fails, the
             // window is reported as not maximized.
-            Windows.Win32.UI.WindowsAndMessaging.WINDOWPLACEMENT wINDOWPLACEMENT = new Windows.Win32.UI.WindowsAndMessaging.WINDOWPLACEMENT();
-            wINDOWPLACEMENT.length = (uint)System.Runtime.InteropServices.Marshal.SizeOf<Windows.Win32.UI.WindowsAndMessaging.WINDOWPLACEMENT>();
+            Windows.Win32.UI.WindowsAndMessaging.WINDOWPLACEMENT windowPlacement = new Windows.Win32.UI.WindowsAndMessaging.WINDOWPLACEMENT();
+            windowPlacement.length = (uint)System.Runtime.InteropServices.Marshal.SizeOf<Windows.Win32.UI.WindowsAndMessaging.WINDOWPLACEMENT>();
 
-            if (GetWindowPlacement(hWnd, ref wINDOWPLACEMENT))
+            if (GetWindowPlacement(hWnd, ref windowPlacement))
             {
-                if (wINDOWPLACEMENT.showCmd == SW.SW_SHOWMAXIMIZED)
+                if (windowPlacement.showCmd == SW.SW_SHOWMAXIMIZED)
                 {
                     return true;
                 }

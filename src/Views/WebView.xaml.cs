@@ -156,7 +156,7 @@ public sealed partial class WebView : Page
     private async Task SetPermissionAsync()
     {
         // Permissions are granted for the exact configured address string. If the setting changes,
-        // ClientOriginChangedAsync calls this again for the new address.
+        // ClientOriginChanged calls this again for the new address.
         var url = GetUrl();
 
         Logger.Instance.Debug(this, $"SetPermissionAsync for: {url}");
@@ -194,7 +194,7 @@ public sealed partial class WebView : Page
         MyProgressBar.Visibility = Visibility.Collapsed;
         // The page is asked for user info after every navigation, whatever its result. The reply
         // arrives later through WebMessageReceived as a "getUserInfos" message.
-        GetLoggedUserInfosAsync();
+        GetLoggedUserInfos();
 
         // Any successful URL that contains "login" anywhere is treated as the login page. There,
         // the stored user info and TAPI are reset, so a logout in the page tears down the phone
@@ -300,20 +300,20 @@ public sealed partial class WebView : Page
             else if (!string.IsNullOrEmpty(jsonMessage) && (jsonMessage.Contains("makeCall") || jsonMessage.Contains("disconnectCall") || jsonMessage.Contains("answerCall") || jsonMessage.Contains("shortcut")))
             {
                 Logger.Instance.Debug(this, $"MyWebView_WebMessageReceived: EVENT -> CallControll received...");
-                var callControllEvent = WebViewEventsUtils.JSONToCallControlEvent(jsonMessage);
-                if (callControllEvent != null)
+                var callControlEvent = WebViewEventsUtils.JSONToCallControlEvent(jsonMessage);
+                if (callControlEvent != null)
                 {
                     // The substring test above may match messages whose parsed Event is something
                     // else. Those fall through the switch without any reply to the page.
-                    switch (callControllEvent.Event)
+                    switch (callControlEvent.Event)
                     {
                         case "makeCall":
                         case "disconnectCall":
                         case "answerCall":
-                            await ProcessCallEventAsync(callControllEvent);
+                            await ProcessCallEventAsync(callControlEvent);
                             break;
                         case "shortcut":
-                            ProcessShortcut(callControllEvent);
+                            ProcessShortcut(callControlEvent);
                             break;
                     }
                 }
@@ -483,8 +483,8 @@ public sealed partial class WebView : Page
                 if (callControlEvent.ShortcutData.Id == "copyFromClipBoard" && !string.IsNullOrEmpty(callControlEvent.ShortcutData.StrToPaste) && _userInfosEvent is not null && _userInfosEvent.is3CXV20())
                 {
                     Logger.Instance.Debug(this, $"ProcessShortcut: [3CX V20] Simulating shortcut[copyFromClipBoard], need to fill clipboard with -> {callControlEvent.ShortcutData.StrToPaste}");
-                    var ret1 = ShortcutUtils.CopyToClipboard(callControlEvent.ShortcutData.StrToPaste);
-                    Logger.Instance.Debug(this, $"ProcessShortcut: [3CX V20] Simulating shortcut[copyFromClipBoard] => {ret1}");
+                    var copied = ShortcutUtils.CopyToClipboard(callControlEvent.ShortcutData.StrToPaste);
+                    Logger.Instance.Debug(this, $"ProcessShortcut: [3CX V20] Simulating shortcut[copyFromClipBoard] => {copied}");
 
                     Logger.Instance.Debug(this, $"ProcessShortcut: [3CX V20] Simulating PASTE | CtiEvent[{callControlEvent.CtiEvent}] - CtiCallId[{callControlEvent.CtiCallId}]");
                     var ret = ShortcutUtils.SimulatePaste(out string strResult);
@@ -508,8 +508,8 @@ public sealed partial class WebView : Page
                     if (shortcut.Id == "copyFromClipBoard" && !string.IsNullOrEmpty(callControlEvent.ShortcutData.StrToPaste))
                     {
                         Logger.Instance.Debug(this, $"ProcessShortcut: Simulating shortcut[copyFromClipBoard], need to fill clipboard with -> {callControlEvent.ShortcutData.StrToPaste}");
-                        var ret1 = ShortcutUtils.CopyToClipboard(callControlEvent.ShortcutData.StrToPaste);
-                        Logger.Instance.Debug(this, $"ProcessShortcut: Simulating shortcut[copyFromClipBoard] => {ret1}");
+                        var copied = ShortcutUtils.CopyToClipboard(callControlEvent.ShortcutData.StrToPaste);
+                        Logger.Instance.Debug(this, $"ProcessShortcut: Simulating shortcut[copyFromClipBoard] => {copied}");
                     }
 
                     Logger.Instance.Debug(this, $"ProcessShortcut: Simulating shortcut[{shortcut.Id}] -> [{shortcut.ToStringForTextBox()}] | CtiEvent[{callControlEvent.CtiEvent}] - CtiCallId[{callControlEvent.CtiCallId}]");
@@ -566,9 +566,9 @@ public sealed partial class WebView : Page
         MyWebView.Reload();
     }
 
-    public void ClientOriginChangedAsync()
+    public void ClientOriginChanged()
     {
-        Logger.Instance.Debug(this, "ClientOriginChangedAsync");
+        Logger.Instance.Debug(this, "ClientOriginChanged");
         MyWebView.Source = new Uri(GetUrl());
         _ = SetPermissionAsync();
     }
@@ -637,9 +637,9 @@ public sealed partial class WebView : Page
         }
     }
 
-    public void GetLoggedUserInfosAsync()
+    public void GetLoggedUserInfos()
     {
-        Logger.Instance.Debug(this, "GetLoggedUserInfosAsync");
+        Logger.Instance.Debug(this, "GetLoggedUserInfos");
         try
         {
             MyWebView.ExecuteScriptAsync($"getUserInfos()");

@@ -113,8 +113,8 @@ namespace cti_win.Sources.Views.UI
             string currentClientOrigin = MyUtils.ReadSettingAsString("ClientOrigin");
             for (int i = 0; i < ClientOriginComboBox.Items.Count; i++)
             {
-                if (ClientOriginComboBox.Items[i] is string textbox
-                    && textbox == currentClientOrigin)
+                if (ClientOriginComboBox.Items[i] is string origin
+                    && origin == currentClientOrigin)
                 {
                     ClientOriginComboBox.SelectedIndex = i;
                     return;
@@ -254,7 +254,7 @@ namespace cti_win.Sources.Views.UI
                             {
                                 Logger.Instance.Debug(this, "SetLaunchAtStartup: Enabling...");
                                 //Task is disabled but can be enabled.
-                                StartupTaskState newState = await startupTask.RequestEnableAsync();
+                                await startupTask.RequestEnableAsync();
                             }
                             else if (!enable)
                             {
@@ -446,7 +446,7 @@ namespace cti_win.Sources.Views.UI
             OpenLog(true);
         }
 
-        private void OpenLogButton_Click2(object sender, RoutedEventArgs e)
+        private void OpenLogFolderButton_Click(object sender, RoutedEventArgs e)
         {
             OpenLog(false);
         }
@@ -776,11 +776,10 @@ namespace cti_win.Sources.Views.UI
                     && shortcutCaptured.Shift == false
                     && shortcutCaptured.Alt == false)
                 {
-                    // With no Ctrl, Alt or Shift held, only VirtualKey values 112 to 135 are
-                    // accepted alone; those are F1 to F24 in the Windows virtual-key table. Any
-                    // other bare key is swallowed without being recorded, so the textbox keeps its
+                    // With no Ctrl, Alt or Shift held, only F1 to F24 are accepted alone. Any other
+                    // bare key is swallowed without being recorded, so the textbox keeps its
                     // previous text.
-                    if ((int)e.Key >= 112 && (int)e.Key <= 135)
+                    if (e.Key >= Windows.System.VirtualKey.F1 && e.Key <= Windows.System.VirtualKey.F24)
                     {
                         //we authorize these keys without combination
                     }
